@@ -14,7 +14,6 @@ using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.CloudApi.Client;
-using Resto.Front.Api.Extensions;
 using Resto.Front.Api.UI;
 using Resto.Front.Api.YandexPayPlugin.Models;
 using Resto.Front.Api.YandexPayPlugin.Properties;
