@@ -110,7 +110,7 @@ namespace Resto.Front.Api.YandexPayPlugin {
                         }
                     } else if (stopwatch.IsRunning && stopwatch.Elapsed > Settings.Default.timeout) {
                         stopwatch.Stop();
-                        PaymentApi.Cancel(operation_create_response.kassa_key, out error);
+                        PaymentApi.Cancel(operation_create_response.sale_token, out error);
                     }
 
                     if (cancel) {
@@ -119,7 +119,7 @@ namespace Resto.Front.Api.YandexPayPlugin {
                             try{context.SetRollbackData( response );}catch(Exception e){ PluginContext.Log.Error(e.Message); }
                             File.WriteAllText( Path.Combine( PluginContext.Integration.GetDataStorageDirectoryPath(), $"{order.Id}.json" ), Newtonsoft.Json.JsonConvert.SerializeObject( response ) );
                         } else {
-                            PaymentApi.Cancel(operation_create_response.kassa_key, out error);
+                            PaymentApi.Cancel(operation_create_response.sale_token, out error);
                             throw new PaymentActionCancelledException();
                         }
                         return;

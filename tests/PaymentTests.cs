@@ -44,6 +44,19 @@ namespace Resto.Front.Api.YandexPayPlugin.Tests
         }
 
         [Fact]
+        public void CancelStopsThePendingOperation()
+        {
+            OperationCreateResponse created = PaymentApi.OperationCreate(300, Guid.NewGuid(), null, null, out string error);
+            // Pay cancels with the operation's sale_token.
+            Assert.Equal(1, PaymentApi.Cancel(created.sale_token, out error).code);
+            StateResponse state = PaymentApi.GetState(created.sale_token, out error);
+            Assert.Equal((1, false), (state.status, state.result));
+            Assert.Throws<WebException>(() => StandIns.Open(created.qrKey));
+            Assert.Null(PaymentApi.Cancel(created.sale_token, out error));
+            Assert.Equal("Operation is cancelled", error);
+        }
+
+        [Fact]
         public void ErrorRepliesBecomeTheErrorString()
         {
             Assert.Null(PaymentApi.GetState("unknown", out string error));

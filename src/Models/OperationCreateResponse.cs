@@ -10,8 +10,6 @@ namespace Resto.Front.Api.YandexPayPlugin.Models
 
         public string sale_token { get; set; }
 
-        public string kassa_key { get; set; }
-
         public string qrKey { get; set; }
 
         public string error { get; set; }
