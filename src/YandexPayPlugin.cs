@@ -59,7 +59,7 @@ namespace Resto.Front.Api.YandexPayPlugin {
                 SyncConfig(false);
             } );
 
-            cloudContext.Register(null);
+            cloudContext.Register(new YandexPay());
         }
         private  void InitializeUiDispatcher()
         {

@@ -12,7 +12,7 @@ namespace Resto.Front.Api.YandexPayPlugin.Tests
 
         public KeyTests()
         {
-            new CloudContext().Register(null);
+            new CloudContext().Register(new YandexPay());
             Settings.Default.userToken = "test-token";
             Settings.Default.accountKey = "cafe-vokzal";
         }
