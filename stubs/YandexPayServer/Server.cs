@@ -70,10 +70,7 @@ namespace YandexPayServer
                 string reply, contentType = "application/json";
                 try
                 {
-                    lock (Operations)
-                    {
-                        reply = request.HttpMethod == "GET" && request.Url.AbsolutePath == "/" ? Page() : Handle(request, body).ToString();
-                    }
+                    reply = request.HttpMethod == "GET" && request.Url.AbsolutePath == "/" ? Page() : Handle(request, body).ToString();
                     if (!reply.StartsWith("{") && !reply.StartsWith("["))
                         contentType = "text/html; charset=utf-8";
                 }
