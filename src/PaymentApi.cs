@@ -258,8 +258,13 @@ namespace Resto.Front.Api.YandexPayPlugin
             foreach ((Guid, decimal) item in returnOrderItemIdsWithAmounts)
             {
                 // The subtraction changes the Quantity object in place, and the new Product built
-                // below shares that same object.
-                items.FirstOrDefault(x => x.productId == item.Item1).quantity.count -= item.Item2;
+                // below shares that same object. An id with no line in the cart (a free item) is
+                // skipped.
+                Product line = items.FirstOrDefault(x => x.productId == item.Item1);
+                if (line != null)
+                {
+                    line.quantity.count -= item.Item2;
+                }
             }
             // The copies keep unit_price but leave cost and description null, so those fields are
             // not sent.

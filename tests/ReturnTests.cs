@@ -34,9 +34,10 @@ namespace Resto.Front.Api.YandexPayPlugin.Tests
             var order = StandIns.Order();
             string saleToken = PaidOperation(order);
             var soup = (Data.Orders.IOrderProductItem)order.Items[0];
-            // The removal as the PartialOrderItemsRemovalTypeSelected notification stores it.
+            // The removal as the PartialOrderItemsRemovalTypeSelected notification stores it; the
+            // free bread has no line in the cart.
             var storage = new ListStorage<PartialData>("partial.json");
-            storage.AddData(new PartialData { orderId = order.Id, returnOrderItemIdsWithAmounts = new List<(Guid, decimal)> { (soup.Id, 1), (soup.AssignedModifiers[0].Id, 2) } }, true);
+            storage.AddData(new PartialData { orderId = order.Id, returnOrderItemIdsWithAmounts = new List<(Guid, decimal)> { (soup.Id, 1), (soup.AssignedModifiers[0].Id, 2), (soup.AssignedModifiers[1].Id, 1) } }, true);
             var removal = new ListStorage<PartialData>("partial.json").GetData(order.Id).returnOrderItemIdsWithAmounts;
 
             PaymentApi.Return(order, 190, 970, removal, saleToken, out string error);
