@@ -226,6 +226,13 @@ namespace Resto.Front.Api.YandexPayPlugin {
                     var returnData = YandexPayPlugin.Storage.GetData(order.Id);
                     PluginContext.Log.Info($"Sum for return = {sum}, sum in state response ={stateResponse.data_pay.cost}. All response data is = {Newtonsoft.Json.JsonConvert.SerializeObject(stateResponse)}");
                     var return_response = PaymentApi.Return(order, sum, stateResponse.data_pay.cost,returnData?.returnOrderItemIdsWithAmounts ?? new List<(Guid Id, decimal Amount)>(), stateResponse.sale_token, out string error);
+                    if (viewManager == null) {
+                        //тихая отмена: без окна, ошибка возврата уходит фронту
+                        if (!string.IsNullOrEmpty( error ?? return_response?.error )) {
+                            throw new PaymentActionFailedException( error ?? return_response?.error );
+                        }
+                        return;
+                    }
                     Application.Current.Dispatcher.Invoke(() => {
                         if (wait_window != null) {
                             wait_window.Close();
@@ -292,7 +299,7 @@ namespace Resto.Front.Api.YandexPayPlugin {
             //то фронт будет вызывать данный метод, если попытаться вернуть платеж,
             //создание которого не было зафиксировано на фронте.
             PluginContext.Log.Info("ReturnPaymentWithoutOrder");
-            ReturnPayment(sum, orderId, paymentTypeId, Guid.NewGuid(), pointOfSale, cashier, printer, null, null);
+            ReturnPayment(sum, orderId, paymentTypeId, Guid.NewGuid(), pointOfSale, cashier, printer, viewManager, null);
         }
     }
 }

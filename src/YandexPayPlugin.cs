@@ -27,6 +27,7 @@ namespace Resto.Front.Api.YandexPayPlugin {
         private readonly Stack<IDisposable> subscriptions;
         private CloudContext cloudContext = new CloudContext();
         private bool reminder = true;
+        private bool ownUiDispatcher;
 
         public YandexPayPlugin() {
             Storage = new ListStorage<PartialData>("storage.json");
@@ -66,6 +67,7 @@ namespace Resto.Front.Api.YandexPayPlugin {
             if (Application.Current != null)
                 return;
 
+            ownUiDispatcher = true;
             using (var uiThreadStartedSignal = new ManualResetEvent(false))
             {
                 var uiThread = new Thread(() =>
@@ -91,7 +93,9 @@ namespace Resto.Front.Api.YandexPayPlugin {
 
         private  void ShutdownUiDispatcher()
         {
-            Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
+            // The host's own application, found at start, is left running.
+            if (ownUiDispatcher)
+                Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
         }
 
         public void Dispose() {
