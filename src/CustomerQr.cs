@@ -3,7 +3,7 @@
  * endpoint with the prompt text, the sum, the hideAdvertise flag and the QR image as a GIF data
  * URI. Hide posts the same message type with an empty data object to "/api/qr/hide". Both read the
  * base address and message type from settings and log the request and the reply. Every exception
- * is caught here and never reaches the caller.
+ * is caught and logged here and never reaches the caller.
  */
 using Newtonsoft.Json;
 using System;
@@ -50,7 +50,7 @@ namespace Resto.Front.Api.YandexPayPlugin
             }
             catch (Exception e)
             {
-
+                PluginContext.Log.Error(e.ToString());
             }
         }
 
@@ -78,6 +78,7 @@ namespace Resto.Front.Api.YandexPayPlugin
             }
             catch (Exception e)
             {
+                PluginContext.Log.Error(e.ToString());
             }
 
         }

@@ -22,7 +22,7 @@ namespace Resto.Front.Api.YandexPayPlugin
                 {
                     PluginContext.Log.Info("Com read: " + sp.ReadLine());
                 }
-            });
+            }).ContinueWith(t => PluginContext.Log.Error(t.Exception.ToString()), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>

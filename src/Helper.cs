@@ -86,6 +86,7 @@ namespace Resto.Front.Api.YandexPayPlugin
                     Bitmap qrCodeImage = qrCode.GetGraphic(20);
                     MemoryStream ms = new MemoryStream();
                     qrCodeImage.Save(ms, ImageFormat.Gif);
+                    qrCodeImage.Dispose();
                     byte[] byteImage = ms.ToArray();
                     CustomerQr.Show(Properties.Settings.Default.before_qr_text, sum, byteImage);
                 }

@@ -81,7 +81,10 @@ namespace Resto.Front.Api.YandexPayPlugin
                 Stream data = ex.Response?.GetResponseStream();
                 if (data != null)
                 {
-                    error = new StreamReader(data).ReadToEnd();
+                    using (StreamReader reader = new StreamReader(data))
+                    {
+                        error = reader.ReadToEnd();
+                    }
                     PluginContext.Log.Error(error);
                     // A JSON body such as {"error":"x"} is reduced to x; a JSON body without an
                     // error field, or a non-JSON body, is kept whole.
@@ -132,7 +135,10 @@ namespace Resto.Front.Api.YandexPayPlugin
                 Stream data = exp.Response?.GetResponseStream();
                 if (data != null)
                 {
-                    error = new StreamReader(data).ReadToEnd();
+                    using (StreamReader reader = new StreamReader(data))
+                    {
+                        error = reader.ReadToEnd();
+                    }
                     PluginContext.Log.Error(error);
                     if (error.StartsWith("{"))
                     {
