@@ -45,8 +45,19 @@ namespace Resto.Front.Api.YandexPayPlugin
                 items.Add(item);
                 if (save)
                 {
-                    File.WriteAllText(path, JsonConvert.SerializeObject(items));
+                    Save();
                 }
+            }
+        }
+
+        /// <summary>
+        /// Writes the items to the file, also after an item got from GetData was changed.
+        /// </summary>
+        public void Save()
+        {
+            lock (sync)
+            {
+                File.WriteAllText(path, JsonConvert.SerializeObject(items));
             }
         }
     }

@@ -48,6 +48,7 @@ namespace Resto.Front.Api.YandexPayPlugin {
                 var data = Storage.GetData( ctx.Item1 );
                 if (data != null) {
                     data.returnOrderItemIdsWithAmounts.AddRange(ctx.Item2);
+                    Storage.Save();
                 } else {
                     PartialData data1 = new PartialData {orderId = ctx.Item1, returnOrderItemIdsWithAmounts = ctx.Item2.ToList()};
                     Storage.AddData(data1,true);
