@@ -5,7 +5,6 @@
  * so device replies appear only in the log. Every command method catches and logs its own errors.
  */
 using System;
-using System.Collections.Generic;
 using System.IO.Ports;
 using System.Text;
 using System.Threading.Tasks;
@@ -63,10 +62,8 @@ namespace Resto.Front.Api.YandexPayPlugin
         {
             try
             {
-                List<byte> command = new List<byte>();
                 // For the text "abc", the bytes sent are "[QR]abc" followed by CR LF.
-                command.AddRange(Encoding.UTF8.GetBytes("[QR]"+qr+"\r\n"));
-                Send(command.ToArray());
+                Send(Encoding.UTF8.GetBytes("[QR]"+qr+"\r\n"));
             }
             catch (Exception ex)
             {
@@ -78,9 +75,7 @@ namespace Resto.Front.Api.YandexPayPlugin
         {
             try
             {
-                List<byte> command = new List<byte>();
-                command.AddRange(Encoding.UTF8.GetBytes("[V]\r\n"));
-                Send(command.ToArray());
+                Send(Encoding.UTF8.GetBytes("[V]\r\n"));
             }
             catch (Exception ex)
             {
@@ -92,9 +87,7 @@ namespace Resto.Front.Api.YandexPayPlugin
         {
             try
             {
-                List<byte> command = new List<byte>();
-                command.AddRange(Encoding.UTF8.GetBytes("[CQ]\r\n"));
-                Send(command.ToArray());
+                Send(Encoding.UTF8.GetBytes("[CQ]\r\n"));
             }
             catch (Exception ex)
             {
@@ -106,9 +99,7 @@ namespace Resto.Front.Api.YandexPayPlugin
         {
             try
             {
-                List<byte> command = new List<byte>();
-                command.AddRange(Encoding.UTF8.GetBytes("[OFF]\r\n"));
-                Send(command.ToArray());
+                Send(Encoding.UTF8.GetBytes("[OFF]\r\n"));
             }
             catch (Exception ex)
             {
