@@ -30,7 +30,7 @@ namespace Resto.Front.Api.YandexPayPlugin
         {
             try
             {
-                string response = Get($"/s1/accounts", out error);
+                string response = Get("/s1/accounts", out error);
                 if (!string.IsNullOrEmpty(error))
                 {
                     return null;
@@ -312,7 +312,7 @@ namespace Resto.Front.Api.YandexPayPlugin
         /// </summary>
         private static object PrepareOperationRequest(decimal sum, Guid transactionId, IUser waiter, IReadOnlyList<IOrderRootItem> items)
         {
-            var request = new
+            return new
             {
                 cart = new
                 {
@@ -323,7 +323,6 @@ namespace Resto.Front.Api.YandexPayPlugin
                 expiration = 600,
                 account_key = Properties.Settings.Default.accountKey
             };
-            return request;
         }
 
         /// <summary>
@@ -347,14 +346,14 @@ namespace Resto.Front.Api.YandexPayPlugin
                     {
                         count = 1
                     },
-                    title = $"Частичная оплата заказа",
+                    title = "Частичная оплата заказа",
                     cost = sum,
-                    description = $"Частичная оплата заказа"
+                    description = "Частичная оплата заказа"
                 });
                 return products;
             }
             // Items that are neither product items nor compound items are skipped.
-            foreach (IOrderProductItem orderItemProduct in items.Where(a => a is IOrderProductItem).Select(a => a as IOrderProductItem).Where(orderItemProduct => !orderItemProduct.Deleted))
+            foreach (IOrderProductItem orderItemProduct in items.OfType<IOrderProductItem>().Where(orderItemProduct => !orderItemProduct.Deleted))
             {
                 Product product = new Product
                 {
@@ -385,23 +384,23 @@ namespace Resto.Front.Api.YandexPayPlugin
                 }
 
             }
-            foreach (IOrderCompoundItem orderItemProduct in items.Where(a => a is IOrderCompoundItem).Select(a => a as IOrderCompoundItem).Where(orderItemProduct => !orderItemProduct.Deleted))
+            foreach (IOrderCompoundItem orderCompoundItem in items.OfType<IOrderCompoundItem>().Where(orderCompoundItem => !orderCompoundItem.Deleted))
             {
-                if (orderItemProduct.PrimaryComponent != null)
+                if (orderCompoundItem.PrimaryComponent != null)
                 {
                     Product product = new Product
                     {
-                        productId = orderItemProduct.PrimaryComponent.Id,
+                        productId = orderCompoundItem.PrimaryComponent.Id,
                         quantity = new Quantity
                         {
-                            count = orderItemProduct.Amount
+                            count = orderCompoundItem.Amount
                         },
-                        title = orderItemProduct.PrimaryComponent.Product.Name,
-                        cost = orderItemProduct.PrimaryComponent.ResultSum,
-                        unit_price = Math.Round(orderItemProduct.PrimaryComponent.ResultSum / orderItemProduct.Amount, 2)
+                        title = orderCompoundItem.PrimaryComponent.Product.Name,
+                        cost = orderCompoundItem.PrimaryComponent.ResultSum,
+                        unit_price = Math.Round(orderCompoundItem.PrimaryComponent.ResultSum / orderCompoundItem.Amount, 2)
                     };
                     products.Add(product);
-                    foreach (IOrderModifierItem orderModifierItem in orderItemProduct.PrimaryComponent.Modifiers.Where(a => a.Price > 0).Where(a => !a.Deleted))
+                    foreach (IOrderModifierItem orderModifierItem in orderCompoundItem.PrimaryComponent.Modifiers.Where(a => a.Price > 0).Where(a => !a.Deleted))
                     {
                         Product productModifier = new Product
                         {
@@ -417,21 +416,21 @@ namespace Resto.Front.Api.YandexPayPlugin
                         products.Add(productModifier);
                     }
                 }
-                if (orderItemProduct.SecondaryComponent != null)
+                if (orderCompoundItem.SecondaryComponent != null)
                 {
                     Product product = new Product
                     {
-                        productId = orderItemProduct.SecondaryComponent.Id,
+                        productId = orderCompoundItem.SecondaryComponent.Id,
                         quantity = new Quantity
                         {
-                            count = orderItemProduct.Amount
+                            count = orderCompoundItem.Amount
                         },
-                        title = orderItemProduct.SecondaryComponent.Product.Name,
-                        cost = orderItemProduct.SecondaryComponent.ResultSum,
-                        unit_price = Math.Round(orderItemProduct.SecondaryComponent.ResultSum / orderItemProduct.Amount, 2)
+                        title = orderCompoundItem.SecondaryComponent.Product.Name,
+                        cost = orderCompoundItem.SecondaryComponent.ResultSum,
+                        unit_price = Math.Round(orderCompoundItem.SecondaryComponent.ResultSum / orderCompoundItem.Amount, 2)
                     };
                     products.Add(product);
-                    foreach (IOrderModifierItem orderModifierItem in orderItemProduct.SecondaryComponent.Modifiers.Where(a => a.Price > 0).Where(a => !a.Deleted))
+                    foreach (IOrderModifierItem orderModifierItem in orderCompoundItem.SecondaryComponent.Modifiers.Where(a => a.Price > 0).Where(a => !a.Deleted))
                     {
                         Product productModifier = new Product
                         {
@@ -449,7 +448,7 @@ namespace Resto.Front.Api.YandexPayPlugin
                 }
                 // Common modifiers belong to the compound item as a whole and are added after both
                 // components.
-                foreach(IOrderModifierItem orderModifierItem in orderItemProduct.CommonModifiers.Where(a => a.Price > 0).Where(a => !a.Deleted))
+                foreach(IOrderModifierItem orderModifierItem in orderCompoundItem.CommonModifiers.Where(a => a.Price > 0).Where(a => !a.Deleted))
                 {
                     Product productModifier = new Product
                     {
