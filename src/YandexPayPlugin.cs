@@ -50,8 +50,7 @@ namespace Resto.Front.Api.YandexPayPlugin {
                     data.returnOrderItemIdsWithAmounts.AddRange(ctx.Item2);
                     Storage.Save();
                 } else {
-                    PartialData data1 = new PartialData {orderId = ctx.Item1, returnOrderItemIdsWithAmounts = ctx.Item2.ToList()};
-                    Storage.AddData(data1,true);
+                    Storage.AddData(new PartialData {orderId = ctx.Item1, returnOrderItemIdsWithAmounts = ctx.Item2.ToList()},true);
                 }
             } ));
 
@@ -109,10 +108,10 @@ namespace Resto.Front.Api.YandexPayPlugin {
         }
 
         /// <summary>
-        /// /Окно при первом показе способов оплаты
+        /// Окно при первом показе способов оплаты
         /// </summary>
         private void NavigatingToPaymentScreen( (IOrder Order, IPointOfSale PointOfSale, IOperationService OperationService, IViewManager ViewManager, Resto.Front.Api.OperationContexts.INavigatingToPaymentScreenOperationContext OperationContext) ctx ) {
-            if (reminder && Resto.Front.Api.YandexPayPlugin.Properties.Settings.Default.show_reminder) {
+            if (reminder && Settings.Default.show_reminder) {
                 reminder = false;
                 PluginContext.Log.Info( "Show reminder" );
                 ctx.ViewManager.ShowOkPopup( "Яндекс Пэй", "Вы можете удобно оплатить телефоном через \"QR-код от Яндекс.Пэй\", просто отсканировав QR код" );
@@ -135,20 +134,20 @@ namespace Resto.Front.Api.YandexPayPlugin {
             try {
                 CloudApiConnectionStatus.Connected.WaitOne();
                 if (update) {
-                    Settings.Default.revision = (int) ((DateTimeOffset) DateTime.UtcNow).ToUnixTimeSeconds();
+                    Settings.Default.revision = (int) DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                     Settings.Default.Save();
                 }
 
                 var terminal = PluginContext.Operations.GetHostTerminal();
-                KeyUpdateRequest request = new CloudApiClient().CallWeb<KeyUpdateRequest, KeyUpdateRequest>(
+                KeyUpdateRequest response = new CloudApiClient().CallWeb<KeyUpdateRequest, KeyUpdateRequest>(
                     "/api/internal/yandex-pay/code", new KeyUpdateRequest() {
                         code = Settings.Default.userToken, accountKey = Settings.Default.accountKey,
                         revision = Settings.Default.revision, terminalName = terminal?.Name
                     });
-                if (request.revision > Settings.Default.revision) {
-                    Settings.Default.userToken = request.code;
-                    Settings.Default.accountKey = request.accountKey;
-                    Settings.Default.revision = request.revision;
+                if (response.revision > Settings.Default.revision) {
+                    Settings.Default.userToken = response.code;
+                    Settings.Default.accountKey = response.accountKey;
+                    Settings.Default.revision = response.revision;
                     Settings.Default.Save();
                 }
             }
