@@ -170,7 +170,7 @@ namespace Resto.Front.Api.YandexPayPlugin {
             //Показываем окно с мониторинга платежей и печатаем чек
             cancel = false;
             response = null;
-            var doc = CreateQr( operation_create_response );
+            var doc = CreateQrReceipt( operation_create_response );
             Helper.Show(operation_create_response.qrKey, sum);
             if (Settings.Default.print_on_receipt_printer) {
                 PluginContext.Log.Info("Print receipt: " + Newtonsoft.Json.JsonConvert.SerializeObject(doc));
@@ -178,7 +178,7 @@ namespace Resto.Front.Api.YandexPayPlugin {
             }
         }
 
-        private static XElement CreateQr( OperationCreateResponse operation_create_response ) {
+        private static XElement CreateQrReceipt( OperationCreateResponse operation_create_response ) {
             var doc = new XElement("doc");
 
             var before_qr_size = new XElement( Settings.Default.before_qr_size );
@@ -212,8 +212,7 @@ namespace Resto.Front.Api.YandexPayPlugin {
                     }
 
                     PluginContext.Log.Info($"ReturnPayment={order.Number}, sum={sum}, transactionId={transactionId} resultSum={order.ResultSum}");
-                    string dataPath = PluginContext.Integration.GetDataStorageDirectoryPath();
-                    var path = Path.Combine( dataPath, $"{order.Id}.json" );
+                    var path = Path.Combine( PluginContext.Integration.GetDataStorageDirectoryPath(), $"{order.Id}.json" );
                     var stateResponse = context != null ? context.GetRollbackData<StateResponse>() : null;
                     if ( stateResponse == null ) {
                         stateResponse = File.Exists( path ) ? Newtonsoft.Json.JsonConvert.DeserializeObject<StateResponse>( File.ReadAllText( path ) ) : null;
